@@ -461,7 +461,7 @@ namespace SmartSecurityChat
                     Text = 사용자이름 + " · " + (서버모드 ? "Server" : "Client");
                     사이드바.계정설정(사용자이름, 서버모드);
                     트레이툴팁갱신();
-                    try { var c = AppConfig.LoadOrDefault(); c.이름 = 신; AppConfig.Save(c); }
+                    try { var cfg = AppConfig.LoadOrDefault(); cfg.이름 = 신; AppConfig.Save(cfg); }
                     catch (Exception ex) { AppLog.오류("", ex); }
                 }
 

@@ -88,9 +88,12 @@ namespace SmartSecurityChat.UI
         /// DPI 자동 변환이 되지 않는 포인트/좌표 계산용).</summary>
         public static int Sx(Control c, int px)
         {
-            try { return (int)Math.Round(px * c.DeviceDpi / 96f); }
+            try { return (int)Math.Round(px * 장치DPI(c) / 96f); }
             catch { return px; }
         }
+
+        // Mono 에는 DeviceDpi 가 없다: 따로 두어야 MissingMethodException 이 Sx 의 try 안에서 난다.
+        static int 장치DPI(Control c) { return c.DeviceDpi; }
 
         public static void DrawFocusRing(Graphics g, Rectangle r)
         {
