@@ -35,6 +35,7 @@ namespace SmartSecurityChat.UI
         AnchorStyles 조절방향;          // None 이면 이동
         Point 끌기시작;                 // 화면 좌표
         Rectangle 시작영역;
+        Rectangle 이전영역;             // 최대화 전 위치·크기
 
         public bool 크기조절가능 { get; set; } = true;
         public bool 최대화버튼표시 { get; set; } = true;
@@ -155,8 +156,10 @@ namespace SmartSecurityChat.UI
             else if (b == 단추.최소화) WindowState = FormWindowState.Minimized;
             else
             {
-                MaximizedBounds = Screen.FromControl(this).WorkingArea;
-                WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
+                // 최대화 = 작업 영역 채우기, 다시 누르면 이전 크기 (창 관리자에 기대지 않는다)
+                Rectangle 화면 = Screen.FromControl(this).WorkingArea;
+                if (Bounds == 화면 && !이전영역.IsEmpty) Bounds = 이전영역;
+                else { 이전영역 = Bounds; Bounds = 화면; }
             }
         }
 
