@@ -40,6 +40,8 @@ namespace SmartSecurityChat.UI
             입력영역.Controls.Add(버튼파일);
             입력영역.Resize += (s, e) => 배치();
             입력영역.Paint += 입력영역그리기;
+            입력.Enter += (s, e) => 입력영역.Invalidate();   // 테두리 색(포커스 Accent) 갱신
+            입력.Leave += (s, e) => 입력영역.Invalidate();
 
             // 창 어디에 놓아도 파일 전송
             foreach (Control c in new Control[] { this, 캔버스, 입력 })
