@@ -161,6 +161,9 @@ namespace SmartSecurityChat
         // ===================== 로드 =====================
         private void MainForm_Load(object sender, EventArgs e)
         {
+            // Mono 는 핸들을 다시 만들 때 Load 를 다시 올린다 — 두 번째 Load 는 아무것도 시작하지 않음
+            if (네트워크 != null) return;
+
             // 시스템 트레이
             트레이메뉴 = new ContextMenuStrip();
             트레이메뉴.Items.Add("열기", null, (s2, e2) => { 복원(); });
@@ -1198,8 +1201,8 @@ namespace SmartSecurityChat
             if (!실제종료요청 && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
-                Hide();
                 ShowInTaskbar = false;
+                Hide();
                 ToastForm.표시("SmartSecurityChat", "트레이에서 계속 실행 중입니다. 알림을 클릭하면 돌아옵니다.", () => 복원());
                 return;
             }
