@@ -325,7 +325,8 @@ namespace SmartSecurityChat
                 {
                     lock (동기화개체)
                     {
-                        if (사용자세션.ContainsKey(이름)) { try { 사용자세션[이름].종료(); } catch { } 사용자세션.Remove(이름); }
+                        // 같은 이름으로 다시 들어와 세션이 바뀌었으면 새 세션은 두고 이 연결만 닫는다
+                        if (사용자세션.ContainsKey(이름) && 사용자세션[이름].소켓 == soc) { try { 사용자세션[이름].종료(); } catch { } 사용자세션.Remove(이름); }
                     }
                     BroadcastUserList();
                 }
@@ -457,7 +458,8 @@ namespace SmartSecurityChat
         private void BroadcastToMembers(List<string> 멤버들, Dictionary<string, object> 패킷, string 제외이름 = null)
         {
             if (멤버들 == null) return;
-            foreach (string m in 멤버들)
+            List<string> 명단; lock (그룹락) { 명단 = new List<string>(멤버들); }   // 이름 변경이 참여자 목록을 바꾸는 중에 열거하지 않는다
+            foreach (string m in 명단)
             {
                 if (string.IsNullOrWhiteSpace(m)) continue;
                 if (제외이름 != null && m == 제외이름) continue;
@@ -468,7 +470,8 @@ namespace SmartSecurityChat
         private void BroadcastToMembers(List<string> 멤버들, object 패킷, string 제외이름 = null)
         {
             if (멤버들 == null) return;
-            foreach (string m in 멤버들)
+            List<string> 명단; lock (그룹락) { 명단 = new List<string>(멤버들); }   // 이름 변경이 참여자 목록을 바꾸는 중에 열거하지 않는다
+            foreach (string m in 명단)
             {
                 if (string.IsNullOrWhiteSpace(m)) continue;
                 if (제외이름 != null && m == 제외이름) continue;
@@ -845,7 +848,8 @@ namespace SmartSecurityChat
                 GroupInfo g = null;
                 lock (그룹락) { if (!string.IsNullOrWhiteSpace(방키)) 그룹목록.TryGetValue(방키, out g); }
                 if (g == null || g.참여자 == null || g.참여자.Count == 0) return;
-                foreach (string m in g.참여자)
+                List<string> 명단; lock (그룹락) { 명단 = new List<string>(g.참여자); }   // 전송 중 이름 변경이 목록을 바꿔도 열거가 깨지지 않게
+                foreach (string m in 명단)
                 {
                     if (string.IsNullOrWhiteSpace(m)) continue;
                     if (m == 서버표시이름) continue;
@@ -902,7 +906,7 @@ namespace SmartSecurityChat
             }
         }
 
-        public void CancelTransfer(string 전송ID, string 이유)
+        public void CancelTransfer(string 전송ID, string 이유, string 받는이 = null, string 방키 = null)
         {
             if (서버모드) return; // 단순화: 서버도 자신의 전송 취소는 생략
             TcpClient c = 클라;
@@ -910,7 +914,7 @@ namespace SmartSecurityChat
             BinaryWriter w = new BinaryWriter(c.GetStream(), Encoding.UTF8);
             lock (클라전송락)
             {
-                SendPacket(w, new { 종류 = "file_cancel", 전송ID = 전송ID, 이유 = 이유 });
+                SendPacket(w, new { 종류 = "file_cancel", 전송ID = 전송ID, 이유 = 이유, 받는이 = 받는이, 방키 = 방키 });   // 서버는 방키·받는이로 전달한다
             }
         }
 

@@ -84,6 +84,13 @@ namespace SmartSecurityChat.Tests
             var 같은이름 = 시작(false, "admin");
             같은이름.끊김.기다림();
             Assert.Contains("서버 사용자 이름", 같은이름.망.마지막연결오류);
+
+            // 같은 이름으로 다시 들어오면 옛 연결만 끊기고 새 연결은 남는다
+            var 다시 = 시작(false, "alice");
+            alice.끊김.기다림();
+            Assert.True(다시.끊김.없음(e => true));
+            서버.망.SendFromServer(메시지("admin", "alice", "새 연결로"));
+            다시.메시지.기다림(m => m.내용 == "새 연결로");
         }
 
         [Fact]
@@ -154,6 +161,12 @@ namespace SmartSecurityChat.Tests
             alice.망.SendFileStreamWithRoomKey("", 원본, "그룹자료.bin", 65536, 방키);
             Assert.Equal(방키, bob.파일.기다림(e => !e.완료 && e.파일명 == "그룹자료.bin").방키);
             Assert.Equal(데이터, FileCrypto.DecryptToBytes(bob.파일.기다림(e => e.완료).저장경로));
+
+            // 보내는 쪽의 취소는 받는 사람에게, 그룹방이면 참여자에게 전달된다
+            alice.망.CancelTransfer("취소1", "사용자 취소", "bob");
+            bob.파일.기다림(e => e.취소됨 && e.전송ID == "취소1");
+            alice.망.CancelTransfer("취소2", "사용자 취소", null, 방키);
+            bob.파일.기다림(e => e.취소됨 && e.전송ID == "취소2");
         }
 
         [Fact]
