@@ -510,6 +510,8 @@ namespace SmartSecurityChat
         }
         // 시간태그 구분자 (저장 시: 한줄 = "\x01" + 시각 + "\x01" + 본문)
         private const char 시간태그 = '\x01';
+        // 상대가 보낸 텍스트 줄의 표지 — 상대 이름이 "나"·"파일" 같은 태그어여도 다른 종류의 줄로 읽히지 않게 한다
+        public const char 상대줄표지 = '\x02';
 
         // 대화 1줄 저장
         public static void SaveLine(string 대화상대, string 내용)
@@ -715,7 +717,7 @@ namespace SmartSecurityChat
                     foreach (string 줄 in 줄들)
                     {
                         DateTime? 시각 = null;
-                        string 본문 = ParseLine(줄, out 시각);
+                        string 본문 = ParseLine(줄, out 시각).TrimStart(상대줄표지);
                         if (본문.IndexOf(검색어, StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             결과.Add(new 검색결과 { 시간 = 시각, 상대 = 상대, 내용 = 본문 });
@@ -766,7 +768,7 @@ namespace SmartSecurityChat
                 }
                 File.WriteAllText(로그경로, sb.ToString(), Encoding.UTF8);
             }
-            catch (Exception ex) { AppLog.오류("", ex); }
+            catch (Exception ex) { AppLog.오류("", ex); throw; }   // 복원이 성공으로 끝나지 않게 알린다
         }
 
         public static string 저장폴더경로 { get { return 저장폴더; } }

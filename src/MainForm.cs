@@ -346,14 +346,15 @@ namespace SmartSecurityChat
         {
             if (string.IsNullOrEmpty(줄)) return null;
 
-            bool 내것 = false;
-            if (줄.StartsWith("[나] ")) { 내것 = true; 줄 = 줄.Substring(4); }
+            bool 내것 = false, 텍스트 = false;   // 상대 줄과 "[나] " 줄은 본문이 태그처럼 보여도 텍스트다
+            if (줄[0] == ChatStorage.상대줄표지) { 텍스트 = true; 줄 = 줄.Substring(1); }
+            else if (줄.StartsWith("[나] ")) { 내것 = true; 텍스트 = true; 줄 = 줄.Substring(4); }
             else if (줄.StartsWith("[나]")) { 내것 = true; 줄 = 줄.Substring(3); }
 
-            if (줄.StartsWith("[시스템] "))
+            if (!텍스트 && 줄.StartsWith("[시스템] "))
                 return new 채팅항목 { 종류 = 채팅항목종류.시스템, 본문 = 줄.Substring(6), 시스템색 = Theme.C.Info };
 
-            if (줄.StartsWith("[이미지] ") || 줄.StartsWith("[파일] "))
+            if (!텍스트 && (줄.StartsWith("[이미지] ") || 줄.StartsWith("[파일] ")))
             {
                 bool 이미지 = 줄.StartsWith("[이미지] ");
                 string 본 = 줄.Substring(이미지 ? 6 : 5);
@@ -408,6 +409,8 @@ namespace SmartSecurityChat
             try
             {
                 string 경로 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "profile.png");
+                Image 옛;
+                아바타들.TryGetValue(사용자이름, out 옛);   // 바꾸거나 지운 사진은 아래에서 놓아 준다
                 if (File.Exists(경로))
                 {
                     byte[] 데이터 = File.ReadAllBytes(경로);
@@ -418,6 +421,7 @@ namespace SmartSecurityChat
                 {
                     아바타들.Remove(사용자이름);
                 }
+                if (옛 != null) 옛.Dispose();
             }
             catch (Exception ex) { AppLog.오류("", ex); }
         }
@@ -432,7 +436,10 @@ namespace SmartSecurityChat
                     try
                     {
                         MemoryStream ms = new MemoryStream(정보.데이터);
+                        Image 옛;
+                        아바타들.TryGetValue(정보.이름, out 옛);
                         아바타들[정보.이름] = Image.FromStream(ms);
+                        if (옛 != null) 옛.Dispose();   // 바뀐 사진은 놓아 준다
                         사이드바.Invalidate();            // 사이드바 행 다시 그림
                         foreach (var kv in 대화들) kv.Value.캔버스.Invalidate();  // 메시지 좌측 아바타
                     }
@@ -740,7 +747,7 @@ namespace SmartSecurityChat
                     본문 = 메시지.내용,
                     시간 = DateTime.Now
                 };
-                항목추가(c, it, "[" + 메시지.보낸이 + "] " + 메시지.내용);
+                항목추가(c, it, ChatStorage.상대줄표지 + "[" + 메시지.보낸이 + "] " + 메시지.내용);
             }));
         }
 
@@ -788,7 +795,7 @@ namespace SmartSecurityChat
                         본문 = 메시지.내용,
                         시간 = DateTime.Now
                     };
-                    항목추가(c, it, "[" + 메시지.보낸이 + "] " + 메시지.내용);
+                    항목추가(c, it, ChatStorage.상대줄표지 + "[" + 메시지.보낸이 + "] " + 메시지.내용);
                 }));
             }
             catch (Exception ex) { AppLog.오류("", ex); }
@@ -842,6 +849,7 @@ namespace SmartSecurityChat
                 대화 c = 대화확보(f.보낸이, null);
 
                 string 저장경로 = "";
+                bool 저장됨 = false;
                 try
                 {
                     string 기준 = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "chatlogs"));
@@ -852,6 +860,7 @@ namespace SmartSecurityChat
                     string 파일명 = Path.GetFileName(f.파일명);
                     저장경로 = Path.Combine(dir, DateTime.Now.ToString("yyyyMMdd_HHmmss_") + 파일명) + ".enc";
                     FileCrypto.EncryptBytesToFile(f.데이터, 저장경로);
+                    저장됨 = true;
                 }
                 catch (Exception ex) { AppLog.오류("레거시 파일 저장(" + f.파일명 + ")", ex); }
 
@@ -863,10 +872,10 @@ namespace SmartSecurityChat
                     파일명 = Path.GetFileName(f.파일명),
                     파일경로 = 저장경로,
                     파일크기 = f.길이,
-                    상태 = 파일상태.완료,
+                    상태 = 저장됨 ? 파일상태.완료 : 파일상태.실패,
                     시간 = DateTime.Now
                 };
-                항목추가(c, it, "[" + (it.종류 == 채팅항목종류.이미지 ? "이미지" : "파일") + "] " + it.파일명 + " 저장: " + 저장경로);
+                항목추가(c, it, 저장됨 ? "[" + (it.종류 == 채팅항목종류.이미지 ? "이미지" : "파일") + "] " + it.파일명 + " 저장: " + 저장경로 : null);
             }));
         }
 

@@ -127,8 +127,9 @@ namespace SmartSecurityChat
                     return;
                 }
 
-                // The +1 skips the header border; rows fully above the header are skipped and
-                // drawing stops after the first row past the bottom.
+                // The +1 skips the header border; rows fully above the header are skipped,
+                // rows are clipped below the header, and drawing stops after the first row past the bottom.
+                g.SetClip(new Rectangle(1, 헤더h + 1, Width - 2, Height - 헤더h - 2));
                 int y = 헤더h + 1 - 스크롤;
                 for (int i = 0; i < 행들.Count; i++)
                 {

@@ -78,7 +78,7 @@ namespace SmartSecurityChat
             버튼서버보관.Click += (s, e) => 폴더열기(ChatStorage.서버보관경로);
             버튼저장.Text = "저장"; 버튼저장.SetBounds(ClientSize.Width - S(92), ClientSize.Height - S(52), S(76), S(36));
             버튼닫기.Text = "닫기"; 버튼닫기.SetBounds(ClientSize.Width - S(176), ClientSize.Height - S(52), S(76), S(36));
-            버튼저장.Click += (s, e) => { try { var c = AppConfig.LoadOrDefault(); c.다크테마 = 다크체크.체크; if (서버모드) c.서버전체대화저장 = 서버저장체크.체크; AppConfig.Save(c); } catch (Exception ex) { AppLog.오류("", ex); } Close(); };
+            버튼저장.Click += (s, e) => { try { var c = AppConfig.LoadOrDefault(); c.다크테마 = 다크체크.체크; if (서버모드) c.서버전체대화저장 = 서버저장체크.체크; AppConfig.Save(c); } catch (Exception ex) { AppLog.오류("", ex); MessageBox.Show(this, "설정을 저장하지 못했습니다.\n\n사유: " + ex.Message, "설정", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; } Close(); };
             버튼닫기.Click += (s, e) => Close();
             Controls.Add(버튼사진업로드); Controls.Add(버튼사진제거);
             Controls.Add(입력이름); Controls.Add(버튼이름변경);
@@ -88,6 +88,7 @@ namespace SmartSecurityChat
             Controls.Add(서버저장체크); Controls.Add(버튼서버보관);
             Controls.Add(버튼저장); Controls.Add(버튼닫기);
             프로필로드();
+            FormClosed += (s, e) => { if (프로필미리보기 != null) { 프로필미리보기.Dispose(); 프로필미리보기 = null; } };
             Paint += 그리기;
             KeyPreview = true;
             KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) Close(); };
@@ -204,7 +205,7 @@ namespace SmartSecurityChat
             var 프로필ring = new Rectangle(섹션x, 본문top + S(52), S(64), S(64));
             if (프로필미리보기 != null)
             {
-                using (var pp = new System.Drawing.Drawing2D.GraphicsPath()) { pp.AddEllipse(프로필ring); var oldc = g.Clip; g.SetClip(pp); g.DrawImage(프로필미리보기, 프로필ring); g.Clip = oldc; }
+                using (var pp = new System.Drawing.Drawing2D.GraphicsPath()) { pp.AddEllipse(프로필ring); var oldc = g.Clip; g.SetClip(pp); g.DrawImage(프로필미리보기, 프로필ring); g.Clip = oldc; oldc.Dispose(); }
             }
             else
             {

@@ -232,6 +232,7 @@ namespace SmartSecurityChat
             Paint += 본문그리기;
             테마적용();
             Theme.변경됨 += 테마적용;
+            FormClosed += (s, e) => Theme.변경됨 -= 테마적용;   // 닫힌 로그인 창이 테마 변경을 계속 받지 않게
         }
 
         private void InitializeComponent()

@@ -158,8 +158,13 @@ namespace SmartSecurityChat
             선택.제목 = 제목입력.Inner.Text;
             선택.내용 = 내용입력.Text;
             선택.수정 = DateTime.Now.ToString("o");
-            MemoStore.Save(메모들);
+            bool 저장됨 = MemoStore.Save(메모들);
             목록새로고침();   // 선택 유지됨
+            if (!저장됨)
+            {
+                MessageBox.Show(this, "메모를 저장하지 못했습니다.\n자세한 내용은 오류 로그를 확인하세요.", "메모 저장", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             ToastForm.표시("메모 저장", string.IsNullOrWhiteSpace(선택.표시제목()) ? "메모" : 선택.표시제목(), null);
         }
 
@@ -219,6 +224,7 @@ namespace SmartSecurityChat
             {
                 행들.Clear();
                 foreach (var m in memos) 행들.Add(new 행 { memo = m });
+                스크롤 = Math.Max(0, Math.Min(스크롤, 행들.Count * 행h - Height + 2));   // 줄어든 목록이 보이는 범위 위로 밀려나지 않게
                 선택 = 선택값;
                 Invalidate();
             }
@@ -401,10 +407,16 @@ namespace SmartSecurityChat
                 var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                 return ser.Deserialize<List<Memo>>(json) ?? new List<Memo>();
             }
-            catch (Exception ex) { AppLog.오류("", ex); return new List<Memo>(); }
+            catch (Exception ex)
+            {
+                AppLog.오류("", ex);
+                // 풀 수 없는 파일(손상·다른 Windows 계정)은 다음 저장이 덮어쓰지 않게 옆으로 옮겨 둔다
+                try { File.Move(파일경로, 파일경로 + "." + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".bad"); } catch (Exception ex2) { AppLog.오류("", ex2); }
+                return new List<Memo>();
+            }
         }
 
-        public static void Save(List<Memo> memos)
+        public static bool Save(List<Memo> memos)
         {
             try
             {
@@ -412,8 +424,9 @@ namespace SmartSecurityChat
                 var json = ser.Serialize(memos ?? new List<Memo>());
                 var enc = ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser);
                 File.WriteAllText(파일경로, Convert.ToBase64String(enc), Encoding.UTF8);
+                return true;
             }
-            catch (Exception ex) { AppLog.오류("", ex); }
+            catch (Exception ex) { AppLog.오류("", ex); return false; }
         }
 
         // 백업용 — 이 PC 에서만 풀리는 DPAPI 텍스트를 평문 JSON 으로.
@@ -428,9 +441,9 @@ namespace SmartSecurityChat
             try
             {
                 var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-                Save(ser.Deserialize<List<Memo>>(json) ?? new List<Memo>());
+                if (!Save(ser.Deserialize<List<Memo>>(json) ?? new List<Memo>())) throw new IOException("메모 파일을 쓰지 못했습니다.");
             }
-            catch (Exception ex) { AppLog.오류("", ex); }
+            catch (Exception ex) { AppLog.오류("", ex); throw; }   // 복원이 성공으로 끝나지 않게 알린다
         }
 
         public static List<Memo> 정렬필터(List<Memo> memos, string 검색어)

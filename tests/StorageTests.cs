@@ -55,6 +55,18 @@ namespace SmartSecurityChat.Tests
             Assert.Equal(new[] { "1", "2", "3" }, MemoStore.정렬필터(읽음, "").Select(m => m.Id));
             Assert.Equal(new[] { "1", "2", "3" }, MemoStore.정렬필터(읽음, "우유").Select(m => m.Id));
             Assert.Equal(new[] { "2" }, MemoStore.정렬필터(읽음, "주문").Select(m => m.Id));
+
+            // 풀 수 없는 메모 파일은 빈 목록으로 읽히고, 다음 저장에 덮이지 않고 옆에 남는다
+            File.WriteAllText(MemoStore.저장경로, "손상된 내용");
+            Assert.Empty(MemoStore.Load());
+            Assert.True(MemoStore.Save(new List<Memo> { 최신 }));
+            Assert.Equal("손상된 내용", File.ReadAllText(Assert.Single(Directory.GetFiles(테스트도구.앱폴더, "memos.dat.*.bad"))));
+
+            // 쓸 수 없으면 저장은 실패를 알린다
+            File.Delete(MemoStore.저장경로);
+            Directory.CreateDirectory(MemoStore.저장경로);
+            Assert.False(MemoStore.Save(읽음));
+            Directory.Delete(MemoStore.저장경로);
         }
     }
 }

@@ -19,6 +19,7 @@ namespace SmartSecurityChat.Tests
         {
             foreach (string 이름 in new[] { "config.json", "memos.dat", "profile.png" })
                 File.Delete(Path.Combine(앱폴더, 이름));
+            foreach (string 옮긴메모 in Directory.GetFiles(앱폴더, "memos.dat.*.bad")) File.Delete(옮긴메모);
             foreach (string 폴더 in new[] { "chatlogs", "serverlogs" })
                 if (Directory.Exists(Path.Combine(앱폴더, 폴더))) Directory.Delete(Path.Combine(앱폴더, 폴더), true);
         }

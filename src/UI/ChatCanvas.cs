@@ -202,6 +202,7 @@ namespace SmartSecurityChat.UI
             }
 
             int 가시상단 = 스크롤, 가시하단 = 스크롤 + ClientSize.Height;
+            foreach (var it in 항목들) it.클릭영역 = Rectangle.Empty;   // 그리지 않는 항목이 옛 화면 위치로 클릭되지 않게
             foreach (var it in 항목들)
             {
                 // Items outside the viewport plus a 40px margin are skipped. Items are ordered by
@@ -279,7 +280,7 @@ namespace SmartSecurityChat.UI
                     // leak into later items or the scrollbar.
                     Region 기존 = g.Clip; g.SetClip(경로);
                     g.DrawImage(it.썸네일, 이미지사각형(말풍선, it));
-                    g.Clip = 기존;
+                    g.Clip = 기존; 기존.Dispose();
                 }
                 else
                 {
@@ -288,8 +289,8 @@ namespace SmartSecurityChat.UI
                 }
             }
             // Only image and file bubbles can be clicked. Text clears its area so it never raises
-            // an open event. This area is refreshed only when the item is painted, so off-screen
-            // items keep a stale rectangle.
+            // an open event. OnPaint clears every area first, so items not painted this time
+            // cannot be hit.
             it.클릭영역 = it.종류 == 채팅항목종류.텍스트 ? Rectangle.Empty : 말풍선;
 
             // 시간은 말풍선 바깥 왼쪽 아래에 배치
@@ -320,7 +321,7 @@ namespace SmartSecurityChat.UI
                         원.AddEllipse(아바타원);
                         Region 기존 = g.Clip; g.SetClip(원);
                         g.DrawImage(사진, 아바타원);
-                        g.Clip = 기존;
+                        g.Clip = 기존; 기존.Dispose();
                     }
                 }
                 else
@@ -347,7 +348,7 @@ namespace SmartSecurityChat.UI
                 {
                     Region 기존 = g.Clip; g.SetClip(경로);
                     g.DrawImage(it.썸네일, 이미지사각형(말풍선, it));
-                    g.Clip = 기존;
+                    g.Clip = 기존; 기존.Dispose();
                     using (var 테두리 = new Pen(p.BubbleOtherBorder)) g.DrawPath(테두리, 경로);
                 }
                 else

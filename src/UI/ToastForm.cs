@@ -37,6 +37,7 @@ namespace SmartSecurityChat.UI
                 if (Opacity <= 0) { 페이드.Stop(); Close(); }
             };
             Click += (s, e) => { Action 동작 = 클릭동작; Close(); 동작?.Invoke(); };
+            FormClosed += (s, e) => { 수명.Dispose(); 페이드.Dispose(); };   // 닫힌 알림의 타이머가 다시 돌지 않게
         }
 
         protected override bool ShowWithoutActivation { get { return true; } }

@@ -95,7 +95,7 @@ namespace SmartSecurityChat.UI
                     원.AddEllipse(r);
                     Region 기존 = g.Clip; g.SetClip(원, CombineMode.Intersect);
                     g.DrawImage(사진, r);
-                    g.Clip = 기존;
+                    g.Clip = 기존; 기존.Dispose();
                 }
                 return;
             }
@@ -168,7 +168,7 @@ namespace SmartSecurityChat.UI
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 }
             }
-            g.Clip = 이전클립;
+            g.Clip = 이전클립; 이전클립.Dispose();
 
             // ---- 상태줄 ----
             int sy = Height - 상태h;
