@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Drawing.Imaging;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using System.Drawing.Printing;
 using System.Drawing.Drawing2D;
-using System.IO.Compression;
 using System.Linq;
-using System.Web.Script.Serialization;
 using SmartSecurityChat.UI;
 namespace SmartSecurityChat
 {

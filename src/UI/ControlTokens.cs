@@ -1,7 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Windows.Forms;
-
 namespace SmartSecurityChat.UI
 {
     public enum ButtonKind { Primary, Secondary, Danger, Ghost }
