@@ -8,7 +8,7 @@ using System.Text;
 namespace SmartSecurityChat
 {
     // ════════════════════════════════════════════════════════════════
-    //  AppLog — §6.3 M20  소매점 진단 로그
+    //  AppLog — 진단 로그
     //  앱 폴더/logs/app_yyyyMMdd.log 에 오류를 남긴다
     // ════════════════════════════════════════════════════════════════
     public static class AppLog
@@ -59,7 +59,7 @@ namespace SmartSecurityChat
     }
 
     // ════════════════════════════════════════════════════════════════
-    //  BackupManager — §6.3 M21  데이터 백업/복원
+    //  BackupManager — 데이터 백업/복원
     //  설정·메모를 비밀번호 암호화(AES-256)한 단일 파일로 내보내고 되돌린다
     //  (서버 저장 아님)
     //  포맷: "SSCBAK1"(7) + salt(16) + iv(16) + AES-CBC 암호문
