@@ -504,7 +504,7 @@ namespace SmartSecurityChat
         {
             Directory.CreateDirectory(서버보관폴더);
             string 경로 = Path.Combine(서버보관폴더, 키 + ".log");
-            string 한줄 = '\x01' + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + '\x01' + 본문;
+            string 한줄 = 시간태그 + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + 시간태그 + 본문;
             byte[] 암호 = ProtectedData.Protect(Encoding.UTF8.GetBytes(한줄), null, DataProtectionScope.CurrentUser);
             File.AppendAllText(경로, Convert.ToBase64String(암호) + Environment.NewLine, Encoding.UTF8);
         }

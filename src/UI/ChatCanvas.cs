@@ -334,9 +334,9 @@ namespace SmartSecurityChat.UI
                 }
 
                 TextRenderer.DrawText(g, it.보낸이, Theme.UI(8.25f, true),
-                    new Point(x0 + 아바타 + 8, y), p.TextSub);
+                    new Point(x0 + 아바타 + 아바타갭, y), p.TextSub);
             }
-            int 본문x = x0 + 아바타 + 8;
+            int 본문x = x0 + 아바타 + 아바타갭;
             int 말풍선y = y + (it.헤더표시 ? 18 : 0);
             Size 내용 = 내용크기(g, it);
             var 말풍선 = new Rectangle(본문x, 말풍선y, 내용.Width + 패딩좌, 내용.Height + (it.종류 == 채팅항목종류.텍스트 ? 16 : 2));
