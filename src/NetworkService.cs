@@ -82,7 +82,7 @@ namespace SmartSecurityChat
                     if (raw.Length <= 64 * 1024) 내아바타 = raw;
                 }
             }
-            catch (Exception ex) { SmartSecurityChat.AppLog.오류("", ex); }
+            catch (Exception ex) { AppLog.오류("", ex); }
             if (서버모드 && 내아바타 != null) { lock (아바타락) { 아바타저장[서버표시이름] = 내아바타; } }
         }
 
@@ -134,7 +134,7 @@ namespace SmartSecurityChat
                 catch (Exception ex)
                 {
                     if (중지요청) break;
-                    SmartSecurityChat.AppLog.오류("", ex);
+                    AppLog.오류("", ex);
                 }
             }
         }
@@ -154,7 +154,7 @@ namespace SmartSecurityChat
                 if (string.IsNullOrWhiteSpace(이름)) throw new IOException("no name");
                 if (이름 == 서버표시이름)
                 {
-                    SmartSecurityChat.AppLog.오류("로그인 거부", "이름 충돌: '" + 이름 + "' (서버 사용자와 동일)");
+                    AppLog.오류("로그인 거부", "이름 충돌: '" + 이름 + "' (서버 사용자와 동일)");
                     try { SendPacket(w, new { 종류 = "login_reject", 사유 = "'" + 이름 + "' 은(는) 서버 사용자 이름입니다. 다른 이름으로 접속하세요." }); } catch { }
                     try { soc.Close(); } catch { }
                     return;
@@ -163,7 +163,7 @@ namespace SmartSecurityChat
                 string 인증 = GetString(f, "인증");
                 if (!string.IsNullOrEmpty(접속비밀번호해시) && 인증 != 접속비밀번호해시)
                 {
-                    SmartSecurityChat.AppLog.오류("로그인 거부", "비밀번호 불일치: '" + 이름 + "'" + (string.IsNullOrEmpty(인증) ? " (인증 미포함 — 구버전 가능)" : ""));
+                    AppLog.오류("로그인 거부", "비밀번호 불일치: '" + 이름 + "'" + (string.IsNullOrEmpty(인증) ? " (인증 미포함 — 구버전 가능)" : ""));
                     try { SendPacket(w, new { 종류 = "login_reject", 사유 = "접속 비밀번호가 올바르지 않습니다. 서버에 설정된 비밀번호를 입력하세요." + (string.IsNullOrEmpty(인증) ? " (구버전 클라이언트는 최신 버전으로 업데이트 필요)" : "") }); } catch { }
                     try { soc.Close(); } catch { }
                     return;
@@ -174,7 +174,7 @@ namespace SmartSecurityChat
                 {
                     if (사용자세션.ContainsKey(이름))
                     {
-                        SmartSecurityChat.AppLog.정보("세션 교체", "동일 이름 재접속: '" + 이름 + "' — 기존 세션 종료");
+                        AppLog.정보("세션 교체", "동일 이름 재접속: '" + 이름 + "' — 기존 세션 종료");
                         try { 사용자세션[이름].종료(); } catch { }
                         사용자세션.Remove(이름);
                     }
@@ -213,7 +213,7 @@ namespace SmartSecurityChat
                         try { 아바타수신?.Invoke(this, new AvatarInfo { 이름 = 이름, 데이터 = mine }); } catch { }
                     }
                 }
-                catch (Exception ex) { SmartSecurityChat.AppLog.오류("아바타 교환(" + 이름 + ")", ex); }
+                catch (Exception ex) { AppLog.오류("아바타 교환(" + 이름 + ")", ex); }
 
                 while (!중지요청 && soc.Connected)
                 {
@@ -312,13 +312,13 @@ namespace SmartSecurityChat
                             string 구 = 이름;
                             이름치환(구, 신);
                             이름 = 신;
-                            SmartSecurityChat.AppLog.정보("이름 변경", "'" + 구 + "' → '" + 신 + "'");
+                            AppLog.정보("이름 변경", "'" + 구 + "' → '" + 신 + "'");
                             전체통지이름변경(구, 신);
                         }
                     }
                 }
             }
-            catch (Exception ex) { if (!중지요청) SmartSecurityChat.AppLog.오류("서버 세션(" + (string.IsNullOrEmpty(이름) ? "미인증" : 이름) + ")", ex); }
+            catch (Exception ex) { if (!중지요청) AppLog.오류("서버 세션(" + (string.IsNullOrEmpty(이름) ? "미인증" : 이름) + ")", ex); }
             finally
             {
                 if (!string.IsNullOrEmpty(이름))
@@ -411,7 +411,7 @@ namespace SmartSecurityChat
                 BinaryWriter w = new BinaryWriter(c.GetStream(), Encoding.UTF8);
                 lock (클라전송락) { SendPacket(w, new { 종류 = "rename", 새이름 = 새이름 }); }
             }
-            catch (Exception ex) { SmartSecurityChat.AppLog.오류("", ex); }
+            catch (Exception ex) { AppLog.오류("", ex); }
         }
 
         public string RenameSelf(string 새이름)
@@ -433,7 +433,7 @@ namespace SmartSecurityChat
                     int idx = 참.IndexOf(old); if (idx >= 0) 참[idx] = 새이름;
                 }
             }
-            SmartSecurityChat.AppLog.정보("이름 변경(서버)", "'" + old + "' → '" + 새이름 + "'");
+            AppLog.정보("이름 변경(서버)", "'" + old + "' → '" + 새이름 + "'");
             전체통지이름변경(old, 새이름);
             return null;
         }
@@ -452,7 +452,7 @@ namespace SmartSecurityChat
         private void SendToClient(ClientState st, object 패킷)
         {
             try { lock (st.전송락) { SendPacket(st.라이터, 패킷); } }
-            catch (Exception ex) { if (!st.전송오류로깅됨) { st.전송오류로깅됨 = true; SmartSecurityChat.AppLog.오류("클라이언트 전송(" + st.이름 + ")", ex); } }
+            catch (Exception ex) { if (!st.전송오류로깅됨) { st.전송오류로깅됨 = true; AppLog.오류("클라이언트 전송(" + st.이름 + ")", ex); } }
         }
 
         private void BroadcastToMembers(List<string> 멤버들, Dictionary<string, object> 패킷, string 제외이름 = null)
@@ -499,7 +499,7 @@ namespace SmartSecurityChat
             catch (Exception ex)
             {
                 마지막연결오류 = ex.Message;
-                SmartSecurityChat.AppLog.오류("서버 접속(" + 서버IP + ":" + 포트 + ")", ex);
+                AppLog.오류("서버 접속(" + 서버IP + ":" + 포트 + ")", ex);
                 try { 연결끊김?.Invoke(this, EventArgs.Empty); } catch { }
             }
         }
@@ -515,7 +515,7 @@ namespace SmartSecurityChat
                     HandlePacketLocally(packet);
                 }
             }
-            catch (Exception ex) { if (!중지요청) SmartSecurityChat.AppLog.오류("", ex); }
+            catch (Exception ex) { if (!중지요청) AppLog.오류("", ex); }
             finally { try { 연결끊김?.Invoke(this, EventArgs.Empty); } catch { } }
         }
 
@@ -552,11 +552,10 @@ namespace SmartSecurityChat
                 long total = GetLong(p, "길이");
                 string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "chatlogs", SafeName(from));
                 Directory.CreateDirectory(dir);
-                DateTime ct = DateTime.Now;
-                string dest = Path.Combine(dir, ct.ToString("yyyyMMdd_HHmmss_") + SafeName(fileName));
+                string dest = Path.Combine(dir, DateTime.Now.ToString("yyyyMMdd_HHmmss_") + SafeName(fileName));
                 Stream ws;
                 try { string enc = dest + ".enc"; ws = FileCrypto.CreateEncryptWriter(enc); dest = enc; }
-                catch (Exception ex) { SmartSecurityChat.AppLog.오류("수신 파일 암호화 저장 실패 — 평문 폴백(" + Path.GetFileName(dest) + ")", ex); ws = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.Read); }
+                catch (Exception ex) { AppLog.오류("수신 파일 암호화 저장 실패 — 평문 폴백(" + Path.GetFileName(dest) + ")", ex); ws = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.Read); }
                 var st = new FileAssembleState { 경로 = dest, 총길이 = total, 받은 = 0, 스트림 = ws };
                 lock (수신상태) { 수신상태[tid] = st; }
                 try { 파일진행?.Invoke(this, new FileTransferProgressEventArgs { 전송ID = tid, 상대 = from, 방키 = rk, 현재 = 0, 총길이 = total, 수신여부 = true, 파일명 = fileName }); } catch { }
@@ -587,7 +586,7 @@ namespace SmartSecurityChat
                 if (st != null)
                 {
                     try { st.스트림.Flush(); st.스트림.Close(); }
-                    catch (Exception ex) { SmartSecurityChat.AppLog.오류("수신 파일 마감(" + Path.GetFileName(st.경로) + ")", ex); }
+                    catch (Exception ex) { AppLog.오류("수신 파일 마감(" + Path.GetFileName(st.경로) + ")", ex); }
                     try { 파일진행?.Invoke(this, new FileTransferProgressEventArgs { 전송ID = tid, 현재 = st.총길이, 총길이 = st.총길이, 수신여부 = true, 완료 = true, 저장경로 = st.경로 }); } catch { }
                 }
             }
@@ -615,7 +614,7 @@ namespace SmartSecurityChat
                         try { 아바타수신?.Invoke(this, new AvatarInfo { 이름 = who, 데이터 = bytes }); } catch { }
                     }
                 }
-                catch (Exception ex) { SmartSecurityChat.AppLog.오류("", ex); }
+                catch (Exception ex) { AppLog.오류("", ex); }
             }
             else if (t == "renamed")
             {
@@ -626,7 +625,7 @@ namespace SmartSecurityChat
                     if (구 == 사용자이름) { 사용자이름 = 신; 서버표시이름 = 신; }
                     try { 이름변경수신?.Invoke(this, new RenameInfo { 구이름 = 구, 새이름 = 신 }); } catch { }
                 }
-                catch (Exception ex) { SmartSecurityChat.AppLog.오류("", ex); }
+                catch (Exception ex) { AppLog.오류("", ex); }
             }
             else if (t == "rename_reject")
             {
@@ -635,7 +634,7 @@ namespace SmartSecurityChat
             else if (t == "login_reject")
             {
                 마지막연결오류 = GetString(p, "사유");
-                SmartSecurityChat.AppLog.오류("", 마지막연결오류);
+                AppLog.오류("", 마지막연결오류);
                 try { 연결끊김?.Invoke(this, EventArgs.Empty); } catch { }
             }
             else if (t == "server_stop")
@@ -666,7 +665,7 @@ namespace SmartSecurityChat
                     });
                 }
             }
-            catch (Exception ex) { 마지막연결오류 = ex.Message; SmartSecurityChat.AppLog.오류("", ex); try { 연결끊김?.Invoke(this, EventArgs.Empty); } catch { } }
+            catch (Exception ex) { 마지막연결오류 = ex.Message; AppLog.오류("", ex); try { 연결끊김?.Invoke(this, EventArgs.Empty); } catch { } }
         }
 
         public void SendFromServer(ChatMessage 메시지)
@@ -698,7 +697,7 @@ namespace SmartSecurityChat
                     SendPacket(w, new { 종류 = "group_create", 요청자 = 요청.요청자, 방이름 = 요청.방이름, 참여자 = (요청.참여자 ?? new List<string>()).ToArray() });
                 }
             }
-            catch (Exception ex) { 마지막연결오류 = ex.Message; SmartSecurityChat.AppLog.오류("", ex); try { 연결끊김?.Invoke(this, EventArgs.Empty); } catch { } }
+            catch (Exception ex) { 마지막연결오류 = ex.Message; AppLog.오류("", ex); try { 연결끊김?.Invoke(this, EventArgs.Empty); } catch { } }
         }
 
         public void SendGroupMessage(GroupChatMessage 메시지)
@@ -715,7 +714,7 @@ namespace SmartSecurityChat
                     SendPacket(w, new { 종류 = "group_message", 방키 = 메시지.방키, 보낸이 = 메시지.보낸이, 내용 = 메시지.내용, 시간 = 메시지.시간.ToString("o") });
                 }
             }
-            catch (Exception ex) { 마지막연결오류 = ex.Message; SmartSecurityChat.AppLog.오류("", ex); try { 연결끊김?.Invoke(this, EventArgs.Empty); } catch { } }
+            catch (Exception ex) { 마지막연결오류 = ex.Message; AppLog.오류("", ex); try { 연결끊김?.Invoke(this, EventArgs.Empty); } catch { } }
         }
 
         public void CreateGroupFromServer(GroupCreateRequest 요청)
@@ -751,7 +750,7 @@ namespace SmartSecurityChat
                 BinaryWriter w = new BinaryWriter(c.GetStream(), Encoding.UTF8);
                 lock (클라전송락) { SendPacket(w, new { 종류 = "userlist_req" }); }
             }
-            catch (Exception ex) { SmartSecurityChat.AppLog.오류("", ex); }
+            catch (Exception ex) { AppLog.오류("", ex); }
         }
 
         public void SendFile(FileMessage f)
@@ -765,7 +764,7 @@ namespace SmartSecurityChat
                 BinaryWriter w = new BinaryWriter(stm, Encoding.UTF8);
                 lock (클라전송락) { SendPacket(w, EncodeFilePacket(f)); }
             }
-            catch (Exception ex) { 마지막연결오류 = ex.Message; SmartSecurityChat.AppLog.오류("", ex); try { 연결끊김?.Invoke(this, EventArgs.Empty); } catch { } }
+            catch (Exception ex) { 마지막연결오류 = ex.Message; AppLog.오류("", ex); try { 연결끊김?.Invoke(this, EventArgs.Empty); } catch { } }
         }
 
         public void SendFileFromServer(FileMessage f)
@@ -778,7 +777,7 @@ namespace SmartSecurityChat
         {
             string tid = Guid.NewGuid().ToString("N");
             long total = 0;
-            try { FileInfo fi = new FileInfo(전체경로); total = fi.Length; } catch { }
+            try { total = new FileInfo(전체경로).Length; } catch { }
 
             if (서버모드)
             {
@@ -842,7 +841,7 @@ namespace SmartSecurityChat
         {
             string tid = Guid.NewGuid().ToString("N");
             long total = 0;
-            try { FileInfo fi = new FileInfo(전체경로); total = fi.Length; } catch { }
+            try { total = new FileInfo(전체경로).Length; } catch { }
             if (서버모드)
             {
                 GroupInfo g = null;
@@ -1035,8 +1034,7 @@ namespace SmartSecurityChat
             try
             {
                 string json = 직렬화기.Serialize(obj);
-                var dict = 직렬화기.Deserialize<Dictionary<string, object>>(json);
-                return dict;
+                return 직렬화기.Deserialize<Dictionary<string, object>>(json);
             }
             catch { return null; }
         }
