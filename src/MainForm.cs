@@ -270,14 +270,13 @@ namespace SmartSecurityChat
 
             string 제목 = 이름 + (c.그룹 ? " · 그룹" : "") + " — SmartSecurityChat";
             ChatWindow 창 = new ChatWindow(이름, 제목, c.캔버스);
-            대화 캡처 = c;
-            창.텍스트전송 += (win, 본문) => { 메시지전송(캡처, 본문); };
-            창.파일요청 += (win) => { 파일보내기UI(캡처); };
+            창.텍스트전송 += (win, 본문) => { 메시지전송(c, 본문); };
+            창.파일요청 += (win) => { 파일보내기UI(c); };
             창.파일드롭 += (win, 경로들) =>
             {
-                foreach (string 경로 in 경로들) BeginSendWithProgress(캡처, 경로);
+                foreach (string 경로 in 경로들) BeginSendWithProgress(c, 경로);
             };
-            창.활성화됨 += (win) => { 캡처.안읽음 = 0; 사이드바갱신(); };
+            창.활성화됨 += (win) => { c.안읽음 = 0; 사이드바갱신(); };
             c.창 = 창;
 
             대화들[이름] = c;
@@ -367,10 +366,10 @@ namespace SmartSecurityChat
                     파일명 = 본.Substring(0, p).Trim();
                 }
                 long 파일크기 = 0;
-                try { if (System.IO.File.Exists(파일경로)) 파일크기 = new FileInfo(파일경로).Length; } catch { }
+                try { if (File.Exists(파일경로)) 파일크기 = new FileInfo(파일경로).Length; } catch { }
                 return new 채팅항목
                 {
-                    종류 = (이미지 && System.IO.File.Exists(파일경로)) ? 채팅항목종류.이미지 : 채팅항목종류.파일,
+                    종류 = (이미지 && File.Exists(파일경로)) ? 채팅항목종류.이미지 : 채팅항목종류.파일,
                     내것 = 내것,
                     보낸이 = 내것 ? 사용자이름 : "",
                     파일명 = 파일명,
@@ -489,9 +488,8 @@ namespace SmartSecurityChat
                     c.이름 = 신;
                     대화들[신] = c;
                     if (c.창 != null) c.창.이름갱신(신);
-                    대화 캡처 = c;
                     채팅항목 it = new 채팅항목 { 종류 = 채팅항목종류.시스템, 본문 = "'" + 구 + "' 님이 '" + 신 + "' (으)로 이름을 변경했습니다", 시스템색 = Theme.C.Info, 시간 = DateTime.Now };
-                    항목추가(캡처, it, "[시스템] 이름 변경: " + 구 + " → " + 신);
+                    항목추가(c, it, "[시스템] 이름 변경: " + 구 + " → " + 신);
                 }
 
                 // 그룹 참여자 목록의 구 이름 교체
@@ -927,7 +925,7 @@ namespace SmartSecurityChat
                     return;
                 }
 
-                it.진행 = (e.총길이 > 0) ? (double)e.현재 / (double)e.총길이 : 0.0;
+                it.진행 = (e.총길이 > 0) ? (double)e.현재 / e.총길이 : 0.0;
 
                 if (e.완료)
                 {
@@ -1017,7 +1015,7 @@ namespace SmartSecurityChat
             using (OpenFileDialog dlg = new OpenFileDialog())
             {
                 dlg.Title = "보낼 파일 선택";
-                Form owner = (c.창 != null && c.창.Visible) ? (Form)c.창 : (Form)this;
+                Form owner = (c.창 != null && c.창.Visible) ? c.창 : this;
 
                 if (dlg.ShowDialog(owner) == DialogResult.OK)
                 {

@@ -183,7 +183,7 @@ namespace SmartSecurityChat.UI
         }
 
         /// <summary>파일 바이트 공급자(경로 → byte[]). 없으면 디스크에서 직접 읽는다.</summary>
-        public System.Func<string, byte[]> 파일로더;
+        public Func<string, byte[]> 파일로더;
 
         protected override void OnPaint(PaintEventArgs e)
         {
