@@ -116,17 +116,17 @@ namespace SmartSecurityChat.UI
                     }
                     else
                     {
-                        int 본폭 = 0;
+                        int 본문높이 = 0;
                         if (it.종류 == 채팅항목종류.텍스트)
                         {
                             int 최대 = 말풍선최대폭() - 패딩좌;
                             Size sz = TextRenderer.MeasureText(g, string.IsNullOrEmpty(it.본문) ? " " : it.본문,
                                 Theme.UI(9.75f), new Size(최대, int.MaxValue),
                                 TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
-                            // Despite its name, this holds the body height: measured text height
-                            // plus 16 for top and bottom padding. The paint code adds the same 16
-                            // when it builds the bubble.
-                            본폭 = sz.Height + 16;
+                            // The body height is the measured text height plus 16 for top and
+                            // bottom padding. The paint code adds the same 16 when it builds the
+                            // bubble.
+                            본문높이 = sz.Height + 16;
                         }
                         else if (it.종류 == 채팅항목종류.이미지)
                         {
@@ -136,13 +136,13 @@ namespace SmartSecurityChat.UI
                             // border. Example: 800x600 gives 320*600/800 = 240, so the height is
                             // 242. With no thumbnail it is the 64px placeholder. Max(1, Width)
                             // guards against a zero width.
-                            본폭 = it.썸네일 != null ? Math.Max(60, (int)(썸네일최대 * (double)it.썸네일.Height / Math.Max(1, it.썸네일.Width))) + 2 : 64;
+                            본문높이 = it.썸네일 != null ? Math.Max(60, (int)(썸네일최대 * (double)it.썸네일.Height / Math.Max(1, it.썸네일.Width))) + 2 : 64;
                         }
                         else
                         {
-                            본폭 = 64; // 파일 카드
+                            본문높이 = 64; // 파일 카드
                         }
-                        h = 본폭 + (it.헤더표시 ? 18 : 0);
+                        h = 본문높이 + (it.헤더표시 ? 18 : 0);
                     }
                     it.Y = y;
                     it.H = h;
