@@ -553,9 +553,9 @@ namespace SmartSecurityChat
                         if (string.IsNullOrWhiteSpace(암호줄)) continue;
                         byte[] 암호바이트 = Convert.FromBase64String(암호줄.Trim());
                         byte[] 평문바이트 = ProtectedData.Unprotect(암호바이트, null, DataProtectionScope.CurrentUser);
-                        string 줄평 = Encoding.UTF8.GetString(평문바이트);
-                        if (!string.IsNullOrWhiteSpace(줄평))
-                            줄들.Add(줄평);
+                        string 평문줄 = Encoding.UTF8.GetString(평문바이트);
+                        if (!string.IsNullOrWhiteSpace(평문줄))
+                            줄들.Add(평문줄);
                     }
                     catch { }
                 }
@@ -588,13 +588,13 @@ namespace SmartSecurityChat
             if (string.IsNullOrEmpty(원본)) return 원본 ?? "";
             if (원본[0] == 시간태그)
             {
-                int m닫기 = 원본.IndexOf(시간태그, 1);
-                if (m닫기 > 1)
+                int 닫는위치 = 원본.IndexOf(시간태그, 1);
+                if (닫는위치 > 1)
                 {
                     DateTime 시각;
-                    if (DateTime.TryParse(원본.Substring(1, m닫기 - 1), out 시각))
+                    if (DateTime.TryParse(원본.Substring(1, 닫는위치 - 1), out 시각))
                         시간 = 시각;
-                    return 원본.Substring(m닫기 + 1);
+                    return 원본.Substring(닫는위치 + 1);
                 }
             }
             return 원본;
@@ -648,9 +648,9 @@ namespace SmartSecurityChat
                     {
                         if (Directory.Exists(폴더))
                         {
-                            string[] 파일들2 = Directory.GetFiles(폴더);
-                            항목.파일수 = 파일들2.Length;
-                            foreach (string f in 파일들2)
+                            string[] 수신파일들 = Directory.GetFiles(폴더);
+                            항목.파일수 = 수신파일들.Length;
+                            foreach (string f in 수신파일들)
                             {
                                 try { 항목.총바이트 += new FileInfo(f).Length; } catch { }
                             }
@@ -667,11 +667,11 @@ namespace SmartSecurityChat
 
         // 바이트 수를 사용자에게 보기 편한 단위로 변환
         // (예: 1536 → "1KB", 2345678 → "2.2MB")
-        public static string 용량표기(long b바이트)
+        public static string 용량표기(long 바이트수)
         {
-            if (b바이트 >= 1024L * 1024) return (b바이트 / 1024.0 / 1024.0).ToString("0.0") + "MB";
-            if (b바이트 >= 1024L) return (b바이트 / 1024L).ToString("#,0") + "KB";
-            return b바이트.ToString() + "B";
+            if (바이트수 >= 1024L * 1024) return (바이트수 / 1024.0 / 1024.0).ToString("0.0") + "MB";
+            if (바이트수 >= 1024L) return (바이트수 / 1024L).ToString("#,0") + "KB";
+            return 바이트수.ToString() + "B";
         }
 
         // 대화 로그와 수신 파일 폴더를 모두 삭제. 한쪽만 실패해도 다른 쪽은 계속함.

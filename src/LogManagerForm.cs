@@ -77,7 +77,7 @@ namespace SmartSecurityChat
             int 개 = 0;
             // Only partners whose storage delete returned true are counted and recorded in 삭제된상대.
             // Failed deletions stay out of both the count and the list given to the caller.
-            foreach (var yn in 선택) if (ChatStorage.Delete(yn)) { 개++; 삭제된상대.Add(yn); }
+            foreach (var 상대 in 선택) if (ChatStorage.Delete(상대)) { 개++; 삭제된상대.Add(상대); }
             AppLog.정보("대화 로그 삭제", 개 + "개 삭제");
             뷰.새로고침();
             MessageBox.Show(this, 개 + "개 대화 로그를 삭제했습니다.", "대화 로그 관리", MessageBoxButtons.OK, MessageBoxIcon.Information);

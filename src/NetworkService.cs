@@ -184,10 +184,10 @@ namespace SmartSecurityChat
 
                 try
                 {
-                    string 아바in = GetString(f, "아바타");
+                    string 아바타b64 = GetString(f, "아바타");
                     byte[] mine = null;
-                    if (!string.IsNullOrEmpty(아바in) && 아바in.Length <= 90 * 1024)
-                    { try { mine = Convert.FromBase64String(아바in); } catch { } }
+                    if (!string.IsNullOrEmpty(아바타b64) && 아바타b64.Length <= 90 * 1024)
+                    { try { mine = Convert.FromBase64String(아바타b64); } catch { } }
                     List<KeyValuePair<string, byte[]>> all;
                     lock (아바타락)
                     {
@@ -208,7 +208,7 @@ namespace SmartSecurityChat
                         }
                         foreach (var cs in others)
                         {
-                            SendToClient(cs, new { 종류 = "avatar", 이름 = 이름, 데이터 = 아바in });
+                            SendToClient(cs, new { 종류 = "avatar", 이름 = 이름, 데이터 = 아바타b64 });
                         }
                         try { 아바타수신?.Invoke(this, new AvatarInfo { 이름 = 이름, 데이터 = mine }); } catch { }
                     }
@@ -262,14 +262,14 @@ namespace SmartSecurityChat
                     else if (t == "file" || t == "file_begin" || t == "file_chunk" || t == "file_end" || t == "file_cancel")
                     {
                         msg["보낸이"] = 이름;
-                        string rk = GetString(msg, "방키");
-                        if (!string.IsNullOrWhiteSpace(rk))
+                        string 방키 = GetString(msg, "방키");
+                        if (!string.IsNullOrWhiteSpace(방키))
                         {
                             GroupInfo g = null;
                             bool 참여중 = false;
                             lock (그룹락)
                             {
-                                그룹목록.TryGetValue(rk, out g);
+                                그룹목록.TryGetValue(방키, out g);
                                 참여중 = g != null && g.참여자 != null && g.참여자.Contains(이름);
                             }
                             if (g != null)
@@ -548,7 +548,7 @@ namespace SmartSecurityChat
                 string tid = GetString(p, "전송ID");
                 string from = GetString(p, "보낸이");
                 string fileName = GetString(p, "파일명");
-                string rk = GetString(p, "방키");
+                string 방키 = GetString(p, "방키");
                 long total = GetLong(p, "길이");
                 string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "chatlogs", SafeName(from));
                 Directory.CreateDirectory(dir);
@@ -558,7 +558,7 @@ namespace SmartSecurityChat
                 catch (Exception ex) { AppLog.오류("수신 파일 암호화 저장 실패 — 평문 폴백(" + Path.GetFileName(dest) + ")", ex); ws = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.Read); }
                 var st = new FileAssembleState { 경로 = dest, 총길이 = total, 받은 = 0, 스트림 = ws };
                 lock (수신상태) { 수신상태[tid] = st; }
-                try { 파일진행?.Invoke(this, new FileTransferProgressEventArgs { 전송ID = tid, 상대 = from, 방키 = rk, 현재 = 0, 총길이 = total, 수신여부 = true, 파일명 = fileName }); } catch { }
+                try { 파일진행?.Invoke(this, new FileTransferProgressEventArgs { 전송ID = tid, 상대 = from, 방키 = 방키, 현재 = 0, 총길이 = total, 수신여부 = true, 파일명 = fileName }); } catch { }
             }
             else if (t == "file_chunk")
             {

@@ -270,14 +270,14 @@ namespace SmartSecurityChat
             int mk = S(44);
             Theme.DrawMark(g, new Rectangle(S(32), cy, mk, mk), p.Primary, Color.White, p.Accent);
 
-            var ulgFont = Theme.UI(15.5f, true);
+            var 로고글꼴 = Theme.UI(15.5f, true);
             int tx = S(32) + mk + S(12);
             // Smart
-            TextRenderer.DrawText(g, "Smart", ulgFont, new Point(tx, cy + S(6)), p.다크 ? Color.White : p.Titlebar);
-            int w1 = TextRenderer.MeasureText("Smart", ulgFont).Width - S(4);
+            TextRenderer.DrawText(g, "Smart", 로고글꼴, new Point(tx, cy + S(6)), p.다크 ? Color.White : p.Titlebar);
+            int w1 = TextRenderer.MeasureText("Smart", 로고글꼴).Width - S(4);
             // Security
-            TextRenderer.DrawText(g, "Security", ulgFont, new Point(tx + w1, cy + S(6)), p.다크 ? p.Accent : p.Primary);
-            int w2 = TextRenderer.MeasureText("Security", ulgFont).Width - S(4);
+            TextRenderer.DrawText(g, "Security", 로고글꼴, new Point(tx + w1, cy + S(6)), p.다크 ? p.Accent : p.Primary);
+            int w2 = TextRenderer.MeasureText("Security", 로고글꼴).Width - S(4);
             // Chat
             TextRenderer.DrawText(g, "Chat", Theme.UI(15.5f, false), new Point(tx + w1 + w2, cy + S(6)), p.다크 ? Color.White : p.Titlebar);
             TextRenderer.DrawText(g, "TCP 네트워크 채팅", Theme.UI(9f, false), new Point(tx + S(2), cy + S(32)), p.TextSub);
